@@ -152,9 +152,7 @@ public class CommandExecutor
         }
         string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "FreeStream");
         Directory.CreateDirectory(dir);
-        // Names have one-second resolution, so two screenshots within the same second write to the
-        // same file.
-        string file = Path.Combine(dir, $"screenshot-{DateTime.Now:yyyyMMdd-HHmmss}.png");
+        string file = Path.Combine(dir, $"screenshot-{DateTime.Now:yyyyMMdd-HHmmss-fff}.png");
         bitmap.Save(file, ImageFormat.Png);
         _log("[CMD] SCREENSHOT saved -> " + file);
         return "OK";
