@@ -86,10 +86,12 @@ public sealed class DeckClient : IDisposable
         return Receive("AUTH_CHALLENGE").GetProperty("nonce").GetString()!;
     }
 
+    public void SendHash(string hash) => Send(new { type = "AUTH_RESPONSE", payload = new { hash } });
+
     /// <summary>Logs in and returns the LAYOUT payload that follows AUTH_OK.</summary>
     public JsonElement Login()
     {
-        Send(new { type = "AUTH_RESPONSE", payload = new { hash = AuthSession.ComputeHash(RequestNonce(), DeckServerFixture.Password) } });
+        SendHash(AuthSession.ComputeHash(RequestNonce(), DeckServerFixture.Password));
         Receive("AUTH_OK");
         return Receive("LAYOUT");
     }

@@ -19,7 +19,7 @@ public class DeckServerTests : IDisposable
         using var client = _server.Connect();
         string nonce = client.RequestNonce();
         Assert.Matches("^[0-9a-f]{64}$", nonce);
-        client.Send(new { type = "AUTH_RESPONSE", payload = new { hash = AuthSession.ComputeHash(nonce, DeckServerFixture.Password) } });
+        client.SendHash(AuthSession.ComputeHash(nonce, DeckServerFixture.Password));
         client.Receive("AUTH_OK");
         var layout = client.Receive("LAYOUT");
         Assert.Equal(12, layout.GetProperty("controls").GetArrayLength());
@@ -31,7 +31,7 @@ public class DeckServerTests : IDisposable
     {
         using var wrong = _server.Connect();
         wrong.RequestNonce();
-        wrong.Send(new { type = "AUTH_RESPONSE", payload = new { hash = new string('0', 64) } });
+        wrong.SendHash(new string('0', 64));
         Assert.Equal("BAD_PASSWORD", wrong.Receive("AUTH_FAIL").GetProperty("reason").GetString());
         Assert.True(wrong.Closed.Wait(5000));
 
@@ -95,15 +95,15 @@ public class DeckServerTests : IDisposable
         using var client = _server.Connect();
         string first = client.RequestNonce();
         client.RequestNonce();
-        client.Send(new { type = "AUTH_RESPONSE", payload = new { hash = AuthSession.ComputeHash(first, DeckServerFixture.Password) } });
+        client.SendHash(AuthSession.ComputeHash(first, DeckServerFixture.Password));
         client.Receive("AUTH_FAIL");
 
         using var again = _server.Connect();
         string hash = AuthSession.ComputeHash(again.RequestNonce(), DeckServerFixture.Password);
-        again.Send(new { type = "AUTH_RESPONSE", payload = new { hash } });
+        again.SendHash(hash);
         again.Receive("AUTH_OK");
         again.Receive("LAYOUT");
-        again.Send(new { type = "AUTH_RESPONSE", payload = new { hash } });
+        again.SendHash(hash);
         again.Receive("AUTH_FAIL");
     }
 
@@ -111,7 +111,7 @@ public class DeckServerTests : IDisposable
     public void UppercaseHashIsAccepted()
     {
         using var client = _server.Connect();
-        client.Send(new { type = "AUTH_RESPONSE", payload = new { hash = AuthSession.ComputeHash(client.RequestNonce(), DeckServerFixture.Password).ToUpperInvariant() } });
+        client.SendHash(AuthSession.ComputeHash(client.RequestNonce(), DeckServerFixture.Password).ToUpperInvariant());
         client.Receive("AUTH_OK");
     }
 
