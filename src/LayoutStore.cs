@@ -31,14 +31,20 @@ public class LayoutStore
             {
                 string json = File.ReadAllText(_layoutPath);
                 var config = JsonSerializer.Deserialize<DeckLayoutConfig>(json, JsonOptions);
-                // A file that is missing, unreadable, invalid, or has no controls is treated the
-                // same way, and falls through to the default layout.
+                // A file that is missing, invalid, or has no controls falls through to the default
+                // layout.
                 if (config != null && config.Controls != null && config.Controls.Count > 0)
                 {
                     Current = config;
                     return;
                 }
             }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // An unreadable file is left as it is; the default serves without being saved over it.
+            Current = CreateDefaultLayout();
+            return;
         }
         catch { }
 
